@@ -43,7 +43,10 @@ public static class DemoScene
     {
         // Level: the ground's top is at y = 0
         Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(50f, 1f, 50f));
-        Box("Wall", new Vector3(10f, 4f, 0f), new Vector3(1f, 8f, 20f));
+        Box("Wall", new Vector3(10f, 10f, 0f), new Vector3(1f, 20f, 30f));
+
+        // A 15 degree ramp rising towards +z from the ground at z = 12
+        Box("Ramp", new Vector3(0f, 0.81f, 16.8f), new Vector3(6f, 1f, 10f)).transform.rotation = Quaternion.AngleAxis(-15f, Vector3.right);
 
         lineMove = Box("LinePlatform", new Vector3(-8f, 0f, -10f), new Vector3(3f, 0.2f, 3f)).AddComponent<SimpleMove>();
         lineMove.movePath = new Vector3(0f, 0f, 4f);
@@ -57,7 +60,7 @@ public static class DemoScene
         // One degree a second would not show in a short ride
         rotate.speed = 30f;
 
-        groundBody = Box("FloatingBlock", new Vector3(6f, 0f, -8f), new Vector3(3f, 0.2f, 3f)).AddComponent<Rigidbody>();
+        groundBody = Box("FloatingBlock", new Vector3(-2f, 0f, -14f), new Vector3(3f, 0.2f, 3f)).AddComponent<Rigidbody>();
         groundBody.mass = 1000f;
         groundBody.useGravity = false;
 
@@ -78,8 +81,8 @@ public static class DemoScene
         model = Part("Model", holder, new Vector3(0f, 2f, 0f));
         model.rotation = Quaternion.LookRotation(Vector3.up, Vector3.forward);
         animator = model.gameObject.AddComponent<Animator>();
-        Transform footL = Part("FootL", model, new Vector3(-0.15f, 1.3f, 0f));
-        Transform footR = Part("FootR", model, new Vector3(0.15f, 1.3f, 0f));
+        Transform footL = Part("FootL", model, new Vector3(-0.15f, 1.2f, 0f));
+        Transform footR = Part("FootR", model, new Vector3(0.15f, 1.2f, 0f));
         Transform handL = Part("HandL", model, new Vector3(-0.35f, 2.1f, 0f));
         Transform handR = Part("HandR", model, new Vector3(0.35f, 2.1f, 0f));
         blade = Part("Blade", handR, new Vector3(0.85f, 2.1f, 0f));
