@@ -1,0 +1,45 @@
+// Loads the example's demo scene through its own builder and steps it with input frames.
+using System.Collections.Generic;
+using System.Globalization;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+static class Scene
+{
+    public static CharacterSimple Character { get { return DemoScene.character; } }
+    public static Rigidbody Body { get { return DemoScene.character.rb; } }
+
+    // Loads the scene, optionally with the player placed elsewhere before it wakes up
+    public static void Load()
+    {
+        Program.Load();
+    }
+
+    // Holds the inputs, "Name" or "Name=value", for the given number of frames
+    public static void Step(int frames, params string[] inputs)
+    {
+        Dictionary<string, float> input = new Dictionary<string, float>();
+        foreach (string item in inputs)
+        {
+            string[] pair = item.Split('=');
+            input[pair[0]] = pair.Length > 1 ? float.Parse(pair[1], CultureInfo.InvariantCulture) : 1f;
+        }
+        for (int i = 0; i < frames; i++)
+            Engine.Frame(input);
+    }
+
+    // Puts the player somewhere above the level and lets it land
+    public static void PlaceAndLand(Vector3 position)
+    {
+        DemoScene.player.transform.position = position;
+        Step(60);
+    }
+
+    public static int Triggers(string name)
+    {
+        DemoScene.animator.triggers.TryGetValue(name, out int count);
+        return count;
+    }
+}
