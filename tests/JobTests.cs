@@ -184,6 +184,7 @@ public class JobTests
     public void MovingPlatforms_CarryTheRiderAndHandOverTheirVelocity()
     {
         Scene.Load();
+        Scene.Step(1);
         Transform platform = DemoScene.lineMove.transform;
         Scene.PlaceAndLand(platform.position + Vector3.up * 2f);
         Vector3 offset = Scene.Body.position - platform.position;
@@ -191,11 +192,15 @@ public class JobTests
         Assert.True(Scene.Character.grounded);
         Assert.True(Vector3.Distance(Scene.Body.position - platform.position, offset) < 0.1f);
 
+        // Jump while the platform moves fast
+        MovingPlatform mover = platform.GetComponent<MovingPlatform>();
+        while (Math.Abs(mover.velocity.z) < 1.5f)
+            Scene.Step(1);
         Scene.Step(1, "Jump");
         while (Scene.Character.grounded)
             Scene.Step(1);
-        Vector3 platformVelocity = platform.GetComponent<MovingPlatform>().velocity;
-        Assert.True(Math.Abs(platformVelocity.z) > 0.5f);
+        Vector3 platformVelocity = mover.velocity;
+        Assert.True(Math.Abs(platformVelocity.z) > 1f);
         Assert.Equal(platformVelocity.z, Scene.Body.velocity.z, 0.3f);
     }
 

@@ -1,0 +1,195 @@
+// The rules, branches and error paths that the jobs rest on, grouped by part.
+using System;
+using System.IO;
+using SpaceNavigatorDriver;
+using UnityEngine;
+using Xunit;
+
+public class InputSimpleTests
+{
+    static Vector2 Move(float horizontal)
+    {
+        Scene.Step(1, "Horizontal=" + horizontal.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        return InputSimple.GetMoveInput();
+    }
+
+    [Fact]
+    public void MoveInput_DeadZoneAndRescaling()
+    {
+        Scene.Load();
+        Assert.Equal(0f, Move(0.09f).magnitude);
+        Assert.Equal(0.5f, Move(0.45f).magnitude, 0.001f);
+        Assert.Equal(1f, Move(1f).magnitude, 0.001f);
+    }
+
+    [Fact]
+    public void CameraInput_StickAfterItsDoublingBeatsASmallerMouseAndTiesGoToTheMouse()
+    {
+        Scene.Load();
+        Scene.Step(1, "Mouse X=1", "Right Stick X=0.6");
+        Assert.Equal(1.2f, InputSimple.GetCameraInput().x, 0.001f);
+        Scene.Step(1, "Mouse X=1", "Right Stick X=0.5");
+        Assert.Equal(1f, InputSimple.GetCameraInput().x);
+        Scene.Step(1, "Mouse X=-1", "Right Stick X=0.5");
+        Assert.Equal(-1f, InputSimple.GetCameraInput().x);
+    }
+}
+
+public class CharacterSimpleTests
+{
+    [Fact]
+    public void HoldingJumpThroughALandingDoesNotJumpAgain()
+    {
+        Scene.Load();
+        Scene.Step(50);
+        Scene.Step(250, "Jump");
+        Assert.Equal(1, Scene.Triggers("Jump"));
+        Assert.True(Scene.Character.grounded);
+        Scene.Step(1);
+        Scene.Step(1, "Jump");
+        Assert.Equal(2, Scene.Triggers("Jump"));
+    }
+
+    [Fact]
+    public void OneAirDashUntilGroundedAgain()
+    {
+        Scene.Load();
+        Scene.Step(50);
+        Scene.Step(1, "Jump");
+        Scene.Step(20);
+        Scene.Step(1, "Dash");
+        Scene.Step(40);
+        Scene.Step(1, "Dash");
+        Assert.Equal(1, Scene.Triggers("DashStart"));
+        while (!Scene.Character.grounded)
+            Scene.Step(1);
+        Scene.Step(1, "Dash");
+        Assert.Equal(2, Scene.Triggers("DashStart"));
+    }
+
+    [Fact]
+    public void AGrappleWithNoWallInReachEndsWithoutHooking()
+    {
+        Scene.Load();
+        Scene.Step(50);
+        Scene.Step(1, "Grapple");
+        bool hooked = false;
+        int frames = 0;
+        while (Scene.Character.grappling && frames++ < 100)
+        {
+            Scene.Step(1);
+            hooked |= Scene.Character.grappled;
+        }
+        Assert.False(hooked || Scene.Character.grappling);
+        Assert.InRange(frames, 50, 53);
+    }
+
+    [Fact]
+    public void NoWallContactWhileSpinningOrDiving()
+    {
+        Scene.Load();
+        Scene.PlaceAndLand(new Vector3(8.5f, 2f, 0f));
+        Scene.Step(10, "Horizontal=1");
+        Assert.True(Scene.Character.wallGrounded);
+        Scene.Step(1, "Spin");
+        Scene.Step(1);
+        Assert.False(Scene.Character.wallGrounded);
+
+        Scene.Step(60);
+        Scene.Step(1, "Horizontal=1", "Jump");
+        Scene.Step(10, "Horizontal=1");
+        Assert.True(Scene.Character.wallGrounded && !Scene.Character.grounded);
+        Scene.Step(1, "Horizontal=1", "Crouch");
+        Scene.Step(1, "Horizontal=1", "Crouch");
+        Assert.True(Scene.Character.diving);
+        Assert.False(Scene.Character.wallGrounded);
+    }
+}
+
+public class CameraSimpleTests
+{
+    static float Pitch()
+    {
+        return (float)Math.Asin(Camera.main.transform.forward.y);
+    }
+
+    [Fact]
+    public void PitchStopsAtTheLimits()
+    {
+        Scene.Load();
+        Scene.Step(50);
+        Scene.Step(150, "Right Stick Y=1");
+        Assert.Equal(DemoScene.cameraSimple.maxUpLook, Pitch(), 0.01f);
+        Scene.Step(150, "Right Stick Y=-1");
+        Assert.Equal(-DemoScene.cameraSimple.maxDownLook, Pitch(), 0.01f);
+    }
+
+    [Fact]
+    public void ResetAcrossTheWrapTakesTheShortWay()
+    {
+        Scene.Load();
+        Scene.Step(50);
+        Scene.Step(30, "Mouse X=-0.02");
+        Scene.Step(1, "Camera Reset");
+        for (int i = 0; i < 60; i++)
+        {
+            Scene.Step(1);
+            Assert.True(Camera.main.transform.forward.z > 0.8f);
+        }
+    }
+
+    [Fact]
+    public void ZoomStaysWithinItsLimits()
+    {
+        Scene.Load();
+        Scene.Step(50);
+        Scene.Step(400, "Mouse ScrollWheel=10");
+        Assert.InRange(Vector3.Distance(Camera.main.transform.position, Scene.Body.position), DemoScene.cameraSimple.minLookDistInput - 0.01f, 1.05f);
+        Scene.Step(400, "Zoom Out=10");
+        Assert.InRange(Vector3.Distance(Camera.main.transform.position, Scene.Body.position), 9.9f, DemoScene.cameraSimple.maxLookDist + 0.01f);
+    }
+}
+
+public class MovingPlatformTests
+{
+    [Fact]
+    public void ARiderOnTheTurningPlatformMovesAcrossTheRadius()
+    {
+        Scene.Load();
+        Scene.PlaceAndLand(new Vector3(-7f, 2f, 0f));
+        Vector3 radius = (Scene.Body.position - DemoScene.rotate.transform.position).normalized;
+        Vector3 velocity = Scene.Character.groundVel;
+        Assert.True(velocity.magnitude > 0.3f);
+        Assert.True(Math.Abs(Vector3.Dot(velocity.normalized, radius)) < 0.2f);
+    }
+}
+
+public class LocksTests
+{
+    [Fact]
+    public void NeverSavedOrNotOneReadsFalse()
+    {
+        string name = "Test " + Guid.NewGuid();
+        PlayerPrefs.SetInt(name + " lock X", 2);
+        Locks locks = new Locks(name) { Y = true, Z = true, All = true };
+        locks.Read();
+        Assert.False(locks.X || locks.Y || locks.Z || locks.All);
+    }
+}
+
+public class ExampleTests
+{
+    [Fact]
+    public void ABadLineIsReportedWithItsNumberAndFails()
+    {
+        StringWriter error = new StringWriter();
+        Assert.Equal(1, Program.Play(new[] { "# comment", "5 Jump", "5 Jmup" }, TextWriter.Null, error));
+        Assert.StartsWith("line 3: unknown input 'Jmup'", error.ToString());
+        error = new StringWriter();
+        Assert.Equal(1, Program.Play(new[] { "five Jump" }, TextWriter.Null, error));
+        Assert.StartsWith("line 1: bad frame count", error.ToString());
+        error = new StringWriter();
+        Assert.Equal(1, Program.Play(new[] { "5 Vertical=up" }, TextWriter.Null, error));
+        Assert.StartsWith("line 1: bad value", error.ToString());
+    }
+}
