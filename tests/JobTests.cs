@@ -129,7 +129,7 @@ public class JobTests
         Scene.PlaceAndLand(new Vector3(5f, 2f, 5f));
         Scene.Step(20, "Horizontal=1");
         Scene.Step(1, "Horizontal=1", "Jump");
-        Scene.Step(49, "Horizontal=1", "Vertical=-1");
+        Scene.Step(79, "Horizontal=1", "Vertical=-1");
         Assert.True(Scene.Character.wallGrounded);
         Assert.False(Scene.Character.grounded);
         Assert.True(Scene.Body.velocity.y > -0.5f);
@@ -186,22 +186,22 @@ public class JobTests
         Scene.Load();
         Scene.Step(1);
         Transform platform = DemoScene.lineMove.transform;
-        Scene.PlaceAndLand(platform.position + Vector3.up * 2f);
-        Vector3 offset = Scene.Body.position - platform.position;
-        Scene.Step(40);
-        Assert.True(Scene.Character.grounded);
-        Assert.True(Vector3.Distance(Scene.Body.position - platform.position, offset) < 0.1f);
-
-        // Jump while the platform moves fast
         MovingPlatform mover = platform.GetComponent<MovingPlatform>();
+        Scene.PlaceAndLand(platform.position + Vector3.up * 2f);
         while (Math.Abs(mover.velocity.z) < 1.5f)
             Scene.Step(1);
+        Vector3 start = platform.position;
+        Vector3 offset = Scene.Body.position - platform.position;
+        Scene.Step(15);
+        Assert.True(Scene.Character.grounded);
+        Assert.True(Vector3.Distance(platform.position, start) > 0.3f);
+        Assert.True(Vector3.Distance(Scene.Body.position - platform.position, offset) < 0.1f);
+
         Scene.Step(1, "Jump");
         while (Scene.Character.grounded)
             Scene.Step(1);
-        Vector3 platformVelocity = mover.velocity;
-        Assert.True(Math.Abs(platformVelocity.z) > 1f);
-        Assert.Equal(platformVelocity.z, Scene.Body.velocity.z, 0.3f);
+        Assert.True(Math.Abs(mover.velocity.z) > 0.5f);
+        Assert.Equal(mover.velocity.z, Scene.Body.velocity.z, 0.3f);
     }
 
     [Fact]

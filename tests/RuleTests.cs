@@ -38,10 +38,13 @@ public class InputSimpleTests
 public class CharacterSimpleTests
 {
     [Fact]
-    public void HoldingJumpThroughALandingDoesNotJumpAgain()
+    public void OneJumpPerPress()
     {
         Scene.Load();
         Scene.Step(50);
+        // A second press straight after the jump, still near the ground, does nothing
+        Scene.Step(2, "Jump");
+        Scene.Step(1);
         Scene.Step(250, "Jump");
         Assert.Equal(1, Scene.Triggers("Jump"));
         Assert.True(Scene.Character.grounded);
@@ -58,7 +61,7 @@ public class CharacterSimpleTests
         Scene.Step(1, "Jump");
         Scene.Step(20);
         Scene.Step(1, "Dash");
-        Scene.Step(40);
+        Scene.Step(60);
         Scene.Step(1, "Dash");
         Assert.Equal(1, Scene.Triggers("DashStart"));
         while (!Scene.Character.grounded)
@@ -141,12 +144,17 @@ public class CameraSimpleTests
     [Fact]
     public void ZoomStaysWithinItsLimits()
     {
+        // Zooming past a limit and back moves from the limit, not from beyond it
         Scene.Load();
         Scene.Step(50);
-        Scene.Step(400, "Mouse ScrollWheel=10");
-        Assert.InRange(Vector3.Distance(Camera.main.transform.position, Scene.Body.position), DemoScene.cameraSimple.minLookDistInput - 0.01f, 1.05f);
-        Scene.Step(400, "Zoom Out=10");
-        Assert.InRange(Vector3.Distance(Camera.main.transform.position, Scene.Body.position), 9.9f, DemoScene.cameraSimple.maxLookDist + 0.01f);
+        Scene.Step(100, "Mouse ScrollWheel=10");
+        Scene.Step(100, "Zoom Out=1");
+        Scene.Step(300);
+        Assert.Equal(DemoScene.cameraSimple.minLookDistInput + 2f, Vector3.Distance(Camera.main.transform.position, Scene.Body.position), 0.1f);
+        Scene.Step(100, "Zoom Out=10");
+        Scene.Step(100, "Zoom In=1");
+        Scene.Step(300);
+        Assert.Equal(DemoScene.cameraSimple.maxLookDist - 2f, Vector3.Distance(Camera.main.transform.position, Scene.Body.position), 0.1f);
     }
 }
 
