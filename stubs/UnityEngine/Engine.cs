@@ -58,7 +58,7 @@ namespace UnityEngine
             Send("FixedUpdate");
             Physics.Step();
             foreach (IEnumerator routine in coroutines.ToArray())
-                if (coroutines.Contains(routine) && !routine.MoveNext())
+                if (!routine.MoveNext())
                     coroutines.Remove(routine);
             Send("Update");
             Gizmos.shapes.Clear();

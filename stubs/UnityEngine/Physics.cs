@@ -81,9 +81,9 @@ namespace UnityEngine
 
             // Plain contact: each sphere is pushed out of the boxes of other objects, and the
             // velocity into them is dropped
-            foreach (SphereCollider sphere in Physics.Colliders<SphereCollider>())
+            foreach (Component c in gameObject.components)
             {
-                if (sphere.gameObject != gameObject)
+                if (!(c is SphereCollider sphere) || !sphere.enabled)
                     continue;
                 foreach (BoxCollider box in Physics.Colliders<BoxCollider>())
                 {
@@ -156,8 +156,6 @@ namespace UnityEngine
         {
             normal = Vector3.zero;
             depth = 0f;
-            if (!enabled)
-                return false;
             Vector3 local = Quaternion.Inverse(transform.rotation) * (centre - transform.TransformPoint(center));
             Vector3 half = size * 0.5f;
             Vector3 closest = new Vector3(Mathf.Clamp(local.x, -half.x, half.x), Mathf.Clamp(local.y, -half.y, half.y), Mathf.Clamp(local.z, -half.z, half.z));
@@ -172,10 +170,11 @@ namespace UnityEngine
             else
             {
                 // The centre is inside: out through the nearest face
-                float[] gaps = { half.x - Math.Abs(local.x), half.y - Math.Abs(local.y), half.z - Math.Abs(local.z) };
+                float[] l = { local.x, local.y, local.z };
+                float[] gaps = { half.x - Math.Abs(l[0]), half.y - Math.Abs(l[1]), half.z - Math.Abs(l[2]) };
                 int axis = gaps[0] <= gaps[1] && gaps[0] <= gaps[2] ? 0 : (gaps[1] <= gaps[2] ? 1 : 2);
                 float[] n = new float[3];
-                n[axis] = local.x * (axis == 0 ? 1 : 0) + local.y * (axis == 1 ? 1 : 0) + local.z * (axis == 2 ? 1 : 0) >= 0f ? 1f : -1f;
+                n[axis] = l[axis] >= 0f ? 1f : -1f;
                 normal = new Vector3(n[0], n[1], n[2]);
                 depth = gaps[axis] + radius;
             }
