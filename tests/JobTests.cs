@@ -175,9 +175,18 @@ public class JobTests
         Scene.Step(1, "Spin");
         Assert.True(Scene.Character.spinning);
         Scene.Step(10);
-        Assert.True(Quaternion.Inverse(rest) * DemoScene.model.localRotation is Quaternion turn && Math.Abs(turn.w) < 0.99f);
+        Quaternion turn = Quaternion.Inverse(rest) * DemoScene.model.localRotation;
+        Assert.True(Math.Abs(turn.w) < 0.99f);
         Scene.Step(45);
         Assert.False(Scene.Character.spinning);
+
+        // In the air, falling: the spin lifts
+        Scene.Step(1, "Jump");
+        while (Scene.Body.velocity.y > -2f)
+            Scene.Step(1);
+        Scene.Step(1, "Spin");
+        Assert.True(Scene.Character.spinning);
+        Assert.True(Scene.Body.velocity.y > 0.5f);
     }
 
     [Fact]

@@ -88,6 +88,25 @@ public class CharacterSimpleTests
     }
 
     [Fact]
+    public void GrappleOrJumpLetsGoOfAHook()
+    {
+        Scene.Load();
+        Scene.PlaceAndLand(new Vector3(1f, 2f, 0f));
+        Scene.Step(3, "Horizontal=1");
+        Scene.Step(25);
+        foreach (string cancel in new[] { "Grapple", "Jump" })
+        {
+            Scene.Step(1, "Grapple");
+            while (Scene.Character.grappling)
+                Scene.Step(1);
+            Assert.True(Scene.Character.grappled);
+            Scene.Step(1, cancel);
+            Assert.False(Scene.Character.grappled || Scene.Character.grappling);
+            Scene.Step(60);
+        }
+    }
+
+    [Fact]
     public void NoWallContactWhileSpinningOrDiving()
     {
         Scene.Load();
