@@ -11,7 +11,7 @@ static class Scene
     public static CharacterSimple Character { get { return DemoScene.character; } }
     public static Rigidbody Body { get { return DemoScene.character.rb; } }
 
-    // Loads the scene, optionally with the player placed elsewhere before it wakes up
+    // Loads the demo scene as the example does
     public static void Load()
     {
         Program.Load();
