@@ -204,6 +204,7 @@ public class CharacterSimple : MonoBehaviour
 			{
 				diving = false;
 				diveStartTime = 0;
+				diveEndTime = diveEndLag;
 
 				// A dive that lands turns into a dash, and into a crouch slide if crouch is still
 				// held.

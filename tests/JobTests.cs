@@ -123,6 +123,36 @@ public class JobTests
     }
 
     [Fact]
+    public void Dive_LandingStartsTheEndLag()
+    {
+        Scene.Load();
+        Scene.Step(50);
+        Scene.Step(1, "Jump", "Vertical=-1");
+        Scene.Step(20, "Vertical=-1");
+        Scene.Step(1, "Crouch", "Vertical=-1");
+        while (Scene.Character.diving)
+            Scene.Step(1, "Vertical=-1");
+        float lag = Scene.Character.diveEndTime;
+        Assert.InRange(lag, Scene.Character.diveEndLag - 0.03f, Scene.Character.diveEndLag);
+
+        // The lag counts down to 0 and holds the speed down until it ends
+        int steps = 0;
+        float speed = 0f;
+        while (Scene.Character.diveEndTime > 0f)
+        {
+            speed = Flat(Scene.Body.velocity).magnitude;
+            Scene.Step(1, "Vertical=-1");
+            Assert.True(Scene.Character.diveEndTime < lag);
+            lag = Scene.Character.diveEndTime;
+            steps++;
+        }
+        Assert.InRange(steps, 23, 25);
+        Assert.True(speed < Scene.Character.maxSpeed * Scene.Character.diveEndLagSpeedFactor + 1f);
+        Scene.Step(50, "Vertical=-1");
+        Assert.True(Flat(Scene.Body.velocity).magnitude > Scene.Character.maxSpeed - 0.5f);
+    }
+
+    [Fact]
     public void WallRun_HoldsTheFallAndWallJumpPushesAway()
     {
         Scene.Load();
