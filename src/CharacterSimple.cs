@@ -189,9 +189,10 @@ public class CharacterSimple : MonoBehaviour
             }
 
             // Moving-platform carry is done by moving the transform directly, and rotation by
-            // groundAngVel degrees per step around world up.
+            // the platform's own turn each step around world up (groundAngVel is half its rate in
+            // radians per second, doubled back as in GetPointVelocity).
             tr.Translate(groundVel * Time.fixedDeltaTime, Space.World);
-			tr.Rotate(Vector3.up, groundAngVel, Space.World);
+			tr.Rotate(Vector3.up, groundAngVel * 2f * Mathf.Rad2Deg * Time.fixedDeltaTime, Space.World);
 			Debug.DrawRay(groundHit.point, groundVel, Color.red);
 
 			wallGroundTime = 0;

@@ -180,7 +180,7 @@ public class CameraSimpleTests
 public class MovingPlatformTests
 {
     [Fact]
-    public void ARiderOnTheTurningPlatformMovesAcrossTheRadius()
+    public void ARiderOnTheTurningPlatformMovesAcrossTheRadiusAndTurnsWithIt()
     {
         Scene.Load();
         Scene.PlaceAndLand(new Vector3(-7f, 2f, 0f));
@@ -188,6 +188,13 @@ public class MovingPlatformTests
         Vector3 velocity = Scene.Character.groundVel;
         Assert.True(velocity.magnitude > 0.3f);
         Assert.True(Math.Abs(Vector3.Dot(velocity.normalized, radius)) < 0.2f);
+
+        // A rider standing on it turns by the platform's own turn
+        Vector3 riderFacing = DemoScene.player.transform.forward, platformFacing = DemoScene.rotate.transform.forward;
+        Scene.Step(50);
+        float platformTurn = Vector3.Angle(platformFacing, DemoScene.rotate.transform.forward);
+        Assert.Equal(30f, platformTurn, 1f);
+        Assert.Equal(platformTurn, Vector3.Angle(riderFacing, DemoScene.player.transform.forward), 2f);
     }
 }
 
