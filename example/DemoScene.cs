@@ -139,6 +139,8 @@ public static class DemoScene
         cameraSimple = cameraObject.AddComponent<CameraSimple>();
         cameraSimple.target = player.transform;
         cameraSimple.colMask = 1 << LevelLayer;
+        // The default 1 reaches the ground from the player's height of about 0.7
+        cameraSimple.colRadius = 0.5f;
 
         GameObject shadowObject = new GameObject("Shadow");
         shadowObject.AddComponent<MeshRenderer>();

@@ -256,8 +256,8 @@ public class CameraSimple : MonoBehaviour
   }
 
   /// <summary>
-  /// Sets colliding only when the outward cast hits and the return cast from the camera does not,
-  /// so colPoint is left unchanged otherwise.
+  /// When the outward cast hits, sets colliding if the return cast from the camera does not hit and
+  /// collidingSoft if it does, with colPoint at the outward hit; otherwise colPoint is left unchanged.
   /// </summary>
   private void CollisionCheck()
   {
@@ -273,22 +273,20 @@ public class CameraSimple : MonoBehaviour
     // Cast from the target towards the camera and back again
     if(Physics.SphereCast(target.position, colRadius, castDir, out colHitSphere, lookDist, colMask.value, QueryTriggerInteraction.Ignore))
     {
-      // Hitting geometry on the way back means the camera sphere overlaps or sits past it; that
-      // case is not counted as a collision.
+      // Hitting geometry on the way back too means it stands between camera and target with the
+      // camera sphere clear of it; that case eases the camera in (collidingSoft).
       bool hitBack = Physics.SphereCast(tr.position, colRadius, -castDir, out backCast, Vector3.Distance(tr.position, target.position), colMask.value, QueryTriggerInteraction.Ignore);
 
       Debug.DrawRay(target.position, castDir * lookDist, Color.black);
       Debug.DrawRay(target.position + castDir * colHitSphere.distance, -castDir * colHitSphere.distance, Color.red);
       Debug.DrawLine(tr.position, backCast.point, Color.green);
 
-      if(!hitBack)
-      {
-        castPointI = colHitSphere.point;
-        colliding = true;
-      }
+      castPointI = colHitSphere.point;
+      colliding = !hitBack;
+      collidingSoft = hitBack;
     }
 
-    if(colliding)
+    if(colliding || collidingSoft)
     {
       colPoint = castPointI;
 

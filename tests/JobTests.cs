@@ -271,10 +271,19 @@ public class JobTests
     public void OrbitCamera_FollowsTurnsAndResetsBehind()
     {
         Scene.Load();
-        Scene.Step(50);
+        Scene.Step(150);
         Transform cam = Camera.main.transform;
         Assert.Equal(10f, Vector3.Distance(cam.position, Scene.Body.position), 0.1f);
         Assert.True(cam.position.z < Scene.Body.position.z - 9f);
+
+        // In the open it keeps its distance through a jump
+        Scene.Step(1, "Jump");
+        Scene.Step(24, "Jump");
+        for (int i = 0; i < 80; i++)
+        {
+            Scene.Step(1);
+            Assert.True(Vector3.Distance(Flat(cam.position), Flat(Scene.Body.position)) > 9.9f);
+        }
 
         Scene.Step(50, "Mouse X=0.02");
         Assert.True(cam.position.x < -5f);
@@ -292,6 +301,16 @@ public class JobTests
         Scene.Step(200);
         Scene.Step(100, "Mouse X=-0.02");
         Assert.True(Vector3.Distance(Camera.main.transform.position, Scene.Body.position) < 3f);
+
+        // The wall strictly between them, the camera's sphere clear of it: it eases in
+        Scene.Load();
+        Scene.Step(50);
+        Scene.Step(92, "Mouse X=0.02");
+        DemoScene.player.transform.position = new Vector3(14f, 2f, 0f);
+        Scene.Step(1);
+        Assert.True(Camera.main.transform.position.x < 8f);
+        Scene.Step(150);
+        Assert.True(Camera.main.transform.position.x > 10.5f);
     }
 
     [Fact]
