@@ -310,7 +310,7 @@ public class HairSegment
 
         if (lerpSpeed < 1f / Time.fixedDeltaTime && !isBase)
         {
-            transform.position = Vector3.Lerp(transform.position, target, Mathf.Max(50f, lerpSpeed) * Time.fixedDeltaTime); //allows a bit of extensiom/dilation effect
+            transform.position = Vector3.Lerp(transform.position, target, Mathf.Min(50f, lerpSpeed) * Time.fixedDeltaTime); //allows a bit of extensiom/dilation effect
             lerpSpeed += 2f;
         }
         else

@@ -198,6 +198,28 @@ public class MovingPlatformTests
     }
 }
 
+public class HairControlTests
+{
+    [Fact]
+    public void AfterASpinTheHairEasesBackToRestOverSeveralSteps()
+    {
+        Scene.Load();
+        Scene.Step(50);
+        HairSegment[] hair = DemoScene.hair.hairSegments;
+        float rest = Vector3.Distance(hair[3].transform.position, hair[2].transform.position);
+        Scene.Step(1, "Spin");
+        Scene.Step(10);
+        Assert.Equal(HairControl.HairMode.Spin, DemoScene.hair.mode);
+        while (DemoScene.hair.mode != HairControl.HairMode.Free)
+            Scene.Step(1);
+        Assert.True(Vector3.Distance(hair[3].transform.position, hair[2].transform.position) > rest + 0.1f);
+        Scene.Step(10);
+        Assert.True(Vector3.Distance(hair[3].transform.position, hair[2].transform.position) > rest + 0.05f);
+        Scene.Step(20);
+        Assert.Equal(rest, Vector3.Distance(hair[3].transform.position, hair[2].transform.position), 0.001f);
+    }
+}
+
 public class LocksTests
 {
     [Fact]
