@@ -206,17 +206,18 @@ public class HairControlTests
         Scene.Load();
         Scene.Step(50);
         HairSegment[] hair = DemoScene.hair.hairSegments;
-        float rest = Vector3.Distance(hair[3].transform.position, hair[2].transform.position);
+        Func<float> gap = () => Vector3.Distance(hair[3].transform.position, hair[2].transform.position);
+        float rest = gap();
         Scene.Step(1, "Spin");
         Scene.Step(10);
         Assert.Equal(HairControl.HairMode.Spin, DemoScene.hair.mode);
         while (DemoScene.hair.mode != HairControl.HairMode.Free)
             Scene.Step(1);
-        Assert.True(Vector3.Distance(hair[3].transform.position, hair[2].transform.position) > rest + 0.1f);
+        Assert.True(gap() > rest + 0.1f);
         Scene.Step(10);
-        Assert.True(Vector3.Distance(hair[3].transform.position, hair[2].transform.position) > rest + 0.05f);
+        Assert.True(gap() > rest + 0.05f);
         Scene.Step(20);
-        Assert.Equal(rest, Vector3.Distance(hair[3].transform.position, hair[2].transform.position), 0.001f);
+        Assert.Equal(rest, gap(), 0.001f);
     }
 }
 
