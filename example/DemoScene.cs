@@ -116,8 +116,6 @@ public static class DemoScene
         hair.hand = handR;
         hair.blade = blade;
         hair.hairSegments = segments;
-        // The default 1 divides by zero for the second segment
-        hair.spinCurveTwistDistFactor = 0.2f;
 
         player.AddComponent<FallReset>().fallLimit = -10f;
 
@@ -139,6 +137,8 @@ public static class DemoScene
         cameraSimple = cameraObject.AddComponent<CameraSimple>();
         cameraSimple.target = player.transform;
         cameraSimple.colMask = 1 << LevelLayer;
+        // Degrees a second for each unit of look input; the default 1 barely turns
+        cameraSimple.lookSpeed = 50f;
         // The default 1 reaches the ground from the player's height of about 0.7
         cameraSimple.colRadius = 0.5f;
 

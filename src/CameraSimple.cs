@@ -84,20 +84,6 @@ public class CameraSimple : MonoBehaviour
   // Physics updates
   private void FixedUpdate()
   {
-    // Reload scene
-    if(Input.GetButtonDown("Restart"))
-    {
-      UnityEngine.SceneManagement.SceneManager.LoadScene(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
-    }
-
-    // Exit game
-    if(Input.GetKeyDown(KeyCode.Escape))
-    {
-      Cursor.visible = true;
-      Cursor.lockState = CursorLockMode.None;
-      Application.Quit();
-    }
-
     // Return if no target found
     if(target == null) return;
 
@@ -169,10 +155,10 @@ public class CameraSimple : MonoBehaviour
     else
     {
       // Get look angles from input
-      flatLook = Mathf.Repeat(flatLook + finalLookInput.x * lookSpeed * lookRate * Mathf.Deg2Rad, Mathf.PI * 2f);
+      flatLook = Mathf.Repeat(flatLook + finalLookInput.x * lookSpeed * lookRate * Mathf.Deg2Rad * Time.fixedDeltaTime, Mathf.PI * 2f);
       // Pitch is clamped, never wrapped; the default limits of about 88 degrees keep lookDir away
       // from straight up, where LookRotation loses its roll reference.
-      upLook = Mathf.Clamp(upLook + finalLookInput.y * lookSpeed * lookRate * Mathf.Deg2Rad, -maxDownLook, maxUpLook);
+      upLook = Mathf.Clamp(upLook + finalLookInput.y * lookSpeed * lookRate * Mathf.Deg2Rad * Time.fixedDeltaTime, -maxDownLook, maxUpLook);
     }
 
     // Get look direction
@@ -218,6 +204,20 @@ public class CameraSimple : MonoBehaviour
     // Mouse delta becomes a per-second rate so FixedUpdate can treat it like stick input.
     lookInputMouse = InputSimple.GetCameraInputMouse() * mouseSensitivity / Time.deltaTime;
 
+    // Reload scene
+    if(Input.GetButtonDown("Restart"))
+    {
+      UnityEngine.SceneManagement.SceneManager.LoadScene(UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
+    }
+
+    // Exit game
+    if(Input.GetKeyDown(KeyCode.Escape))
+    {
+      Cursor.visible = true;
+      Cursor.lockState = CursorLockMode.None;
+      Application.Quit();
+    }
+
     // Update lock state
     if(Input.GetMouseButtonDown(0))
     {
@@ -240,11 +240,11 @@ public class CameraSimple : MonoBehaviour
     resetProgress = 0f;
     resetAngle = Mathf.Atan2(target.forward.x, target.forward.z);
 
-    // Shifts the start angle down one turn when the shortest way round crosses the wrap, e.g. yaw
-    // 6.0 rad to target 0.5 becomes -0.28 to 0.5.
+    // Shifts the start angle one turn towards the target when the shortest way round crosses the
+    // wrap, e.g. yaw 6.0 rad to target 0.5 becomes -0.28 to 0.5, and -3.0 to 3.0 becomes 3.28.
     if(Mathf.Abs(flatLook - resetAngle) > Mathf.PI)
     {
-      flatLookResetStart = flatLook - Mathf.PI * 2f;
+      flatLookResetStart = flatLook - Mathf.Sign(flatLook - resetAngle) * Mathf.PI * 2f;
     }
     else
     {

@@ -531,9 +531,10 @@ public class CharacterSimple : MonoBehaviour
         {
 			finalGrapplePoint = rb.position;
         }
-		grapple.position = finalGrapplePoint;
+		if (grapple != null)
+			grapple.position = finalGrapplePoint;
 
-		Debug.DrawLine(rb.position, grapple.position, Color.black);
+		Debug.DrawLine(rb.position, finalGrapplePoint, Color.black);
 		
 		//jump
 		if (jumpButtonHold && (!grounded || justJumped) && !grappled && !diving)
@@ -706,6 +707,7 @@ public class CharacterSimple : MonoBehaviour
                 }
             }
 
+            wallVel = Vector3.zero;
             if (wallHit.collider.GetComponent<MovingPlatform>() != null)
             {
 				wallVel = wallHit.collider.GetComponent<MovingPlatform>().GetPointVelocity(new Vector3(rb.position.x, wallHit.point.y, rb.position.z));

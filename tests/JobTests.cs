@@ -64,6 +64,18 @@ public class JobTests
         }
         Assert.True(heights[0] > 3f);
         Assert.True(heights[1] > heights[0] + 1f);
+
+        // Without a grapple transform, which Awake allows, the held jump still lifts
+        Scene.Load(() => DemoScene.character.grapple = null);
+        Scene.Step(50);
+        Scene.Step(25, "Jump");
+        float height = 0f;
+        for (int i = 0; i < 100; i++)
+        {
+            Scene.Step(1);
+            height = Math.Max(height, Scene.Body.position.y);
+        }
+        Assert.True(height > heights[0] + 1f);
     }
 
     [Fact]
@@ -291,6 +303,13 @@ public class JobTests
         Scene.Step(60);
         Assert.True(Math.Abs(cam.position.x) < 0.01f);
         Assert.True(cam.position.z < Scene.Body.position.z - 9f);
+
+        // Full stick reads 2, so at lookSpeed degrees a second for each unit, over its one second
+        // ramp it turns about lookSpeed degrees
+        Scene.Step(1, "Right Stick X=1");
+        Scene.Step(49, "Right Stick X=1");
+        float yaw = (float)Math.Atan2(cam.forward.x, cam.forward.z) * Mathf.Rad2Deg;
+        Assert.Equal(DemoScene.cameraSimple.lookSpeed, yaw, 2f);
     }
 
     [Fact]
@@ -368,6 +387,7 @@ public class JobTests
         Scene.Step(1, "Spin");
         Scene.Step(10);
         Assert.Equal(HairControl.HairMode.Spin, DemoScene.hair.mode);
+        Assert.All(hair, segment => Assert.False(float.IsNaN(segment.transform.rotation.w)));
         Vector3 tip = hair[hair.Length - 1].transform.position - Scene.Body.position;
         Assert.True(Flat(tip).magnitude > 1f);
 

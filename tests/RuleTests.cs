@@ -158,6 +158,18 @@ public class CameraSimpleTests
             Scene.Step(1);
             Assert.True(Camera.main.transform.forward.z > 0.8f);
         }
+
+        // At startup, with the camera's yaw below the wrap and the player's above it
+        Scene.Load(() =>
+        {
+            DemoScene.cameraSimple.transform.rotation = Quaternion.LookRotation(new Vector3(-0.1f, 0f, -1f));
+            DemoScene.player.transform.rotation = Quaternion.LookRotation(new Vector3(0.1f, 0f, -1f));
+        });
+        for (int i = 0; i < 60; i++)
+        {
+            Scene.Step(1);
+            Assert.True(Camera.main.transform.forward.z < -0.8f);
+        }
     }
 
     [Fact]
@@ -218,6 +230,24 @@ public class HairControlTests
         Assert.True(gap() > rest + 0.05f);
         Scene.Step(20);
         Assert.Equal(rest, gap(), 0.001f);
+    }
+
+    [Fact]
+    public void AChainOfOneSegmentStaysAtItsBaseWhenSpinningOrGrappling()
+    {
+        Scene.Load(() => DemoScene.hair.hairSegments = new[] { DemoScene.hair.hairSegments[0] });
+        Scene.PlaceAndLand(new Vector3(3f, 2f, 0f));
+        Scene.Step(3, "Horizontal=1");
+        Scene.Step(25);
+        Transform segment = DemoScene.hair.hairSegments[0].transform;
+        foreach (string mode in new[] { "Spin", "Grapple" })
+        {
+            Scene.Step(1, mode);
+            Scene.Step(10);
+            Assert.NotEqual(HairControl.HairMode.Free, DemoScene.hair.mode);
+            Assert.True(Vector3.Distance(segment.position, Scene.Body.position) < 3f);
+            Scene.Step(60);
+        }
     }
 }
 

@@ -17,6 +17,13 @@ static class Scene
         Program.Load();
     }
 
+    // Loads the demo scene with a change made before it wakes, as another scene file could hold it
+    public static void Load(System.Action change)
+    {
+        Engine.AddScene("Changed", () => { DemoScene.Build(); change(); });
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Changed");
+    }
+
     // Holds the inputs, "Name" or "Name=value", for the given number of frames
     public static void Step(int frames, params string[] inputs)
     {
