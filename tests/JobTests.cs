@@ -306,8 +306,7 @@ public class JobTests
 
         // Full stick reads 2, so at lookSpeed degrees a second for each unit, over its one second
         // ramp it turns about lookSpeed degrees
-        Scene.Step(1, "Right Stick X=1");
-        Scene.Step(49, "Right Stick X=1");
+        Scene.Step(50, "Right Stick X=1");
         float yaw = (float)Math.Atan2(cam.forward.x, cam.forward.z) * Mathf.Rad2Deg;
         Assert.Equal(DemoScene.cameraSimple.lookSpeed, yaw, 2f);
     }
