@@ -48,34 +48,27 @@ public class JobTests
     [Fact]
     public void Jump_LiftsHigherWhileHeldAndFiresOnce()
     {
-        float[] heights = new float[2];
-        for (int held = 0; held < 2; held++)
+        float[] heights = new float[3];
+        for (int run = 0; run < 3; run++)
         {
-            Scene.Load();
+            // Tapped, held, and held without a grapple transform, which Awake allows
+            if (run < 2)
+                Scene.Load();
+            else
+                Scene.Load(() => DemoScene.character.grapple = null);
             Scene.Step(50);
             Scene.Step(1, "Jump");
-            Scene.Step(held == 1 ? 24 : 0, "Jump");
+            Scene.Step(run > 0 ? 24 : 0, "Jump");
             for (int i = 0; i < 100; i++)
             {
                 Scene.Step(1);
-                heights[held] = Math.Max(heights[held], Scene.Body.position.y);
+                heights[run] = Math.Max(heights[run], Scene.Body.position.y);
             }
             Assert.Equal(1, Scene.Triggers("Jump"));
         }
         Assert.True(heights[0] > 3f);
         Assert.True(heights[1] > heights[0] + 1f);
-
-        // Without a grapple transform, which Awake allows, the held jump still lifts
-        Scene.Load(() => DemoScene.character.grapple = null);
-        Scene.Step(50);
-        Scene.Step(25, "Jump");
-        float height = 0f;
-        for (int i = 0; i < 100; i++)
-        {
-            Scene.Step(1);
-            height = Math.Max(height, Scene.Body.position.y);
-        }
-        Assert.True(height > heights[0] + 1f);
+        Assert.True(heights[2] > heights[0] + 1f);
     }
 
     [Fact]
