@@ -172,9 +172,9 @@ public class CharacterSimple : MonoBehaviour
                     // 1 minus the clamped product of the ground normal with the facing direction
                     // and the downward damp, so facing downhill while dropping lowers the cap on
                     // the snapping force.
-                    float groundAngleDampedForcePower99 = 1 - Mathf.Clamp01(Vector3.Dot(groundHit.normal, tr.forward) * groundUphillDamp);
+                    float groundAngleDampedForcePower = 1 - Mathf.Clamp01(Vector3.Dot(groundHit.normal, tr.forward) * groundUphillDamp);
                     
-                    float groundDampedForce = Mathf.Pow(groundAngleDampedForcePower99, 
+                    float groundDampedForce = Mathf.Pow(groundAngleDampedForcePower, 
                         groundDotSlopeSpeedPower);
 
                     // Spring toward targetGroundDist minus damping, capped between groundForceMin
