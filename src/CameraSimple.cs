@@ -268,7 +268,7 @@ public class CameraSimple : MonoBehaviour
     collidingSoft = false;
 
     Vector3 castDir = (tr.position - target.position).normalized;
-    Vector3 castPointI = Vector3.zero;
+    Vector3 castPoint = Vector3.zero;
 
     // Cast from the target towards the camera and back again
     if(Physics.SphereCast(target.position, colRadius, castDir, out colHitSphere, lookDist, colMask.value, QueryTriggerInteraction.Ignore))
@@ -281,14 +281,14 @@ public class CameraSimple : MonoBehaviour
       Debug.DrawRay(target.position + castDir * colHitSphere.distance, -castDir * colHitSphere.distance, Color.red);
       Debug.DrawLine(tr.position, backCast.point, Color.green);
 
-      castPointI = colHitSphere.point;
+      castPoint = colHitSphere.point;
       colliding = !hitBack;
       collidingSoft = hitBack;
     }
 
     if(colliding || collidingSoft)
     {
-      colPoint = castPointI;
+      colPoint = castPoint;
 
       Debug.DrawLine(tr.position, colPoint, Color.yellow);
     }
