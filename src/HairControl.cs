@@ -370,15 +370,15 @@ public class HairSegment
     }
 
     /// <summary>
-    /// Here startRot is a direction vector. The base aims along it, and other segments aim away
-    /// from the previous segment, with up blending from world up to backDir along the chain.
+    /// The base aims along startDir, and other segments aim away from the previous segment, with
+    /// up blending from world up to backDir along the chain.
     /// </summary>
-    public void UpdateGrapple(Vector3 point, Vector3 backDir, Transform prevSegment, Vector3 startRot)
+    public void UpdateGrapple(Vector3 point, Vector3 backDir, Transform prevSegment, Vector3 startDir)
     {
         lerpSpeed = 0f;
         transform.position = point;
         if (isBase)
-            transform.rotation = HairControl.HairLook(Quaternion.LookRotation(startRot, Vector3.up), isBase);
+            transform.rotation = HairControl.HairLook(Quaternion.LookRotation(startDir, Vector3.up), isBase);
         else
             transform.rotation = HairControl.HairLook(Quaternion.LookRotation((transform.position - prevSegment.position).normalized, Vector3.Slerp(Vector3.up, backDir, normalizedIndex)), isBase);
 
