@@ -642,14 +642,14 @@ public class CharacterSimple : MonoBehaviour
         {
             for (int i = 0; i < wallCheckSections-(!crouching ? 0 : 1); i++)
             {
-                float height = (wallCheckHeight * -0.5f) + wallCheckHeight * (i * (1f / ((wallCheckSections - 1) * 1f)));
+                float height = (wallCheckHeight * -0.5f) + wallCheckHeight * (i * (1f / (wallCheckSections - 1)));
 
                 for (int j = 0; j < wallCheckRays; j++)
                 {
                     // The fan spans wallCheckRange of a full turn, centred on forward. The default
                     // 0.5 gives a spread of -90 to +90 degrees.
                     float angle = (2 * Mathf.PI) * (wallCheckRange * -0.5f + 
-						wallCheckRange * (j * (1f/((wallCheckRays-1)*1f))));
+						wallCheckRange * (j * (1f/(wallCheckRays-1))));
 
                     // The origin is advanced by one step of motion. Platform velocity is only
                     // added in the air, because on ground it moves the transform instead.

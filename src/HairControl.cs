@@ -75,7 +75,7 @@ public class HairControl : MonoBehaviour
                 // Normalized position along the chain is i/(n-1): with 5 segments the values are
                 // 0, 0.25, 0.5, 0.75 and 1, and a lone segment gets 0. Only segment 0 is flagged as
                 // the base.
-                hairSegments[i].Initialize(i == 0, (i * 1f) / (Mathf.Max(1, hairSegments.Length - 1) * 1.0f), tr);
+                hairSegments[i].Initialize(i == 0, (i * 1f) / Mathf.Max(1, hairSegments.Length - 1), tr);
             }
         }
     }
@@ -154,7 +154,7 @@ public class HairControl : MonoBehaviour
                 // circle. The twist angle is divided by 1 + i × spinCurveTwistDistFactor.
                 // UpdateSpin then places the segment between the base rest point and that end
                 // point at its normalized index.
-                hairSegments[i].UpdateSpin(hairParent.TransformPoint(hairStart), new Vector3(tr.position.x, hand.position.y, tr.position.z) + new Vector3(Mathf.Sin(spinDir + i * spinCurve), 0f, Mathf.Cos(spinDir + i * spinCurve)) * spinRadius, Quaternion.AngleAxis(spinCurve * spinCurveTwist / (1f + (i * spinCurveTwistDistFactor * 1f)), Vector3.up));
+                hairSegments[i].UpdateSpin(hairParent.TransformPoint(hairStart), new Vector3(tr.position.x, hand.position.y, tr.position.z) + new Vector3(Mathf.Sin(spinDir + i * spinCurve), 0f, Mathf.Cos(spinDir + i * spinCurve)) * spinRadius, Quaternion.AngleAxis(spinCurve * spinCurveTwist / (1f + (i * spinCurveTwistDistFactor)), Vector3.up));
             }
         }
         else if (mode == HairMode.Grapple)
@@ -166,7 +166,7 @@ public class HairControl : MonoBehaviour
                 // toward the far end; the middle one moves from 0.5 to about 0.93. Segments run in
                 // order, so the previous segment has already moved this step; segment 0 passes
                 // itself but takes the base branch instead.
-                hairSegments[i].UpdateGrapple(GetGrapplePathPoint(Mathf.Pow((i * 1f) / (Mathf.Max(1, hairSegments.Length - 1) * 1.0f), Mathf.Clamp(1.1f - characterControl.normalizedGrappleDist, 0.1f, 1f))), -tr.forward, hairSegments[Mathf.Max(0, i - 1)].transform, hairParent.TransformDirection(hairStartRot * Vector3.left));
+                hairSegments[i].UpdateGrapple(GetGrapplePathPoint(Mathf.Pow((i * 1f) / Mathf.Max(1, hairSegments.Length - 1), Mathf.Clamp(1.1f - characterControl.normalizedGrappleDist, 0.1f, 1f))), -tr.forward, hairSegments[Mathf.Max(0, i - 1)].transform, hairParent.TransformDirection(hairStartRot * Vector3.left));
             }
         }
 		else //force valid state
